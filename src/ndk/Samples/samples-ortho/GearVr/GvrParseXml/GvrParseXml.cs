@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
 
-internal class Module
+public class Module
 {
     [DllImport("msvcrt.dll", SetLastError = false, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
@@ -465,4 +465,22 @@ public enum EVENT_TYPE
     Warning = 1,
     Info = 0,
     Error = 2
+}
+
+[StructLayout(LayoutKind.Sequential, Size = 16)]
+[NativeCppClass]
+public struct FlowDataAccess
+{
+}
+
+[StructLayout(LayoutKind.Sequential, Size = 4)]
+[NativeCppClass]
+public struct GvrXmlNode
+{
+}
+
+[StructLayout(LayoutKind.Sequential, Size = 2065)]
+[NativeCppClass]
+public struct GvrXmlDoc
+{
 }

@@ -1,0 +1,81 @@
+using System.Runtime.InteropServices;
+using Xunit;
+
+// FlowDataList.list and GvrXmlNodeList.list are static: every test that uses them stays in this class.
+public unsafe class ModuleTests
+{
+    public ModuleTests()
+    {
+        FlowDataList.list.Clear();
+        GvrXmlNodeList.list.Clear();
+    }
+
+    static sbyte* Ansi(string s)
+    {
+        return (sbyte*)(void*)Marshal.StringToHGlobalAnsi(s);
+    }
+
+    static string Str(sbyte* p)
+    {
+        return p == null ? null : new string(p);
+    }
+
+    static void AddFlow(string name, string defaultState)
+    {
+        FlowData flowData = new FlowData(name);
+        flowData.m_DefaultState = defaultState;
+        FlowState flowState = flowData.AddState("start", "start.xml", "slide1");
+        flowState.AddEvent("next").AddAction("goto", "second", "");
+        flowState.AddEvent("back");
+        flowData.AddState("second", "second.xml", "slide2");
+        FlowDataList.list.Add(flowData);
+    }
+
+    [Fact]
+    public void CreateAccessOpensTheNamedFlow()
+    {
+        FlowDataAccess access;
+        AddFlow("intro", "start");
+        AddFlow("menu", "second");
+        Module.CreateAccess(&access, Ansi("menu"));
+        Assert.Equal("second", Str(Module.GetDefaultState(&access)));
+
+        Module.CreateAccess(&access, Ansi("none"));
+        Assert.Equal(-1, *(int*)&access);
+        Assert.Null(Str(Module.GetDefaultState(&access)));
+    }
+
+    [Fact]
+    public void SelectStateGivesItsFileAndSlide()
+    {
+        FlowDataAccess access;
+        AddFlow("menu", "start");
+        Module.CreateAccess(&access, Ansi("menu"));
+        Assert.Null(Str(Module.GetStateFile(&access)));
+        Assert.Null(Str(Module.GetStateSlide(&access)));
+
+        Assert.True(Module.SelectState(&access, Ansi("second")));
+        Assert.Equal("second.xml", Str(Module.GetStateFile(&access)));
+        Assert.Equal("slide2", Str(Module.GetStateSlide(&access)));
+        Assert.False(Module.SelectState(&access, Ansi("none")));
+    }
+
+    [Fact]
+    public void EventsOfTheSelectedStateAreWalkedInOrder()
+    {
+        FlowDataAccess access;
+        AddFlow("menu", "start");
+        Module.CreateAccess(&access, Ansi("menu"));
+        Assert.Equal(-1, Module.GetEventCount(&access));
+
+        Module.SelectState(&access, Ansi("start"));
+        Assert.Equal(2, Module.GetEventCount(&access));
+        Assert.Equal("next", Str(Module.GetNextEvent(&access)));
+        Assert.Equal("back", Str(Module.GetNextEvent(&access)));
+        Assert.Null(Str(Module.GetNextEvent(&access)));
+
+        Assert.True(Module.SelectEvent(&access, Ansi("back")));
+        Assert.Equal("back", Str(Module.GetNextEvent(&access)));
+        Assert.False(Module.SelectEvent(&access, Ansi("none")));
+    }
+}
