@@ -31,6 +31,12 @@ public unsafe class ModuleTests
         FlowDataList.list.Add(flowData);
     }
 
+    static void AddNodes(params int[] handles)
+    {
+        foreach (int handle in handles)
+            GvrXmlNodeList.list.Add(new XmlNodeEntry { handle = handle });
+    }
+
     [Fact]
     public void CreateAccessOpensTheNamedFlow()
     {
@@ -77,5 +83,39 @@ public unsafe class ModuleTests
         Assert.True(Module.SelectEvent(&access, Ansi("back")));
         Assert.Equal("back", Str(Module.GetNextEvent(&access)));
         Assert.False(Module.SelectEvent(&access, Ansi("none")));
+    }
+
+    [Fact]
+    public void ReleaseXmlNodeRemovesOnlyItsEntry()
+    {
+        GvrXmlNode node;
+        AddNodes(1, 2, 3);
+        *(int*)&node = 2;
+        Module.ReleaseXmlNode(&node);
+        Assert.Equal(-1, *(int*)&node);
+        Assert.Null(GvrXmlNodeList.FindNode(2));
+        Assert.Equal(2, GvrXmlNodeList.list.Count);
+    }
+
+    [Fact]
+    public void DeleteXmlNodeRemovesAndFreesIt()
+    {
+        GvrXmlNode* node = (GvrXmlNode*)Module.@new(4);
+        AddNodes(7, 8);
+        *(int*)node = 7;
+        Assert.True(Module.DeleteXmlNode(node, 1) == node);
+        Assert.Null(GvrXmlNodeList.FindNode(7));
+        Assert.NotNull(GvrXmlNodeList.FindNode(8));
+    }
+
+    [Fact]
+    public void GvrShellDeletePlugInListFreesEachEntry()
+    {
+        sbyte** list = stackalloc sbyte*[3];
+        list[0] = (sbyte*)Module.malloc(8);
+        list[1] = null;
+        list[2] = (sbyte*)Module.malloc(8);
+        Module.GvrShellDeletePlugInList(list, 3);
+        Assert.True(list[0] == null && list[1] == null && list[2] == null);
     }
 }
