@@ -118,4 +118,17 @@ public unsafe class ModuleTests
         Module.GvrShellDeletePlugInList(list, 3);
         Assert.True(list[0] == null && list[1] == null && list[2] == null);
     }
+
+    [Fact]
+    public void GetDocFlagAndTextReadTheDocument()
+    {
+        GvrXmlDoc doc;
+        byte* p = (byte*)&doc;
+        p[1040] = 1;
+        Module.strncpy((sbyte*)(p + 1041), Ansi("<flow/>"), 1024);
+        Assert.True(Module.GetDocFlag(&doc));
+        Assert.Equal("<flow/>", Str(Module.GetDocText(&doc)));
+        p[1040] = 0;
+        Assert.False(Module.GetDocFlag(&doc));
+    }
 }
