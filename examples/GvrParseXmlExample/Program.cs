@@ -6,7 +6,7 @@ unsafe class Program
 {
     static sbyte* Ansi(string s)
     {
-        return (sbyte*)(void*)Marshal.StringToHGlobalAnsi(s);
+        return (sbyte*)Marshal.StringToHGlobalAnsi(s);
     }
 
     static void Main()

@@ -12,7 +12,7 @@ public unsafe class ModuleTests
 
     static sbyte* Ansi(string s)
     {
-        return (sbyte*)(void*)Marshal.StringToHGlobalAnsi(s);
+        return (sbyte*)Marshal.StringToHGlobalAnsi(s);
     }
 
     static string Str(sbyte* p)

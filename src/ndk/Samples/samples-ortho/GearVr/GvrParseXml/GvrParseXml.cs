@@ -73,15 +73,13 @@ public class Module
     public static unsafe sbyte* GetDefaultState(FlowDataAccess* access)
     {
         int index;
-        IntPtr iptr;
         FlowData flowData;
 
         index = *(int*)access;
         if (index < 0)
             return null;
         flowData = (FlowData)FlowDataList.list[index];
-        iptr = Marshal.StringToHGlobalAnsi(flowData.m_DefaultState);
-        return (sbyte*)(void*)iptr;
+        return (sbyte*)Marshal.StringToHGlobalAnsi(flowData.m_DefaultState);
     }
 
     public static unsafe sbyte* GetStateFile(FlowDataAccess* access)
@@ -90,15 +88,13 @@ public class Module
         int stateIndex;
         FlowData flowData;
         FlowState flowState;
-        IntPtr iptr;
 
         index = *(int*)access;
         if ((*(int*)access >= 0) && ((stateIndex = *((int*)access + 1)) >= 0))
         {
             flowData = (FlowData)FlowDataList.list[index];
             flowState = (FlowState)flowData.m_List[stateIndex];
-            iptr = Marshal.StringToHGlobalAnsi(flowState.m_File);
-            return (sbyte*)(void*)iptr;
+            return (sbyte*)Marshal.StringToHGlobalAnsi(flowState.m_File);
         }
         return null;
     }
@@ -109,15 +105,13 @@ public class Module
         int stateIndex;
         FlowData flowData;
         FlowState flowState;
-        IntPtr iptr;
 
         index = *(int*)access;
         if ((*(int*)access >= 0) && ((stateIndex = *((int*)access + 1)) >= 0))
         {
             flowData = (FlowData)FlowDataList.list[index];
             flowState = (FlowState)flowData.m_List[stateIndex];
-            iptr = Marshal.StringToHGlobalAnsi(flowState.m_Slide);
-            return (sbyte*)(void*)iptr;
+            return (sbyte*)Marshal.StringToHGlobalAnsi(flowState.m_Slide);
         }
         return null;
     }
@@ -200,7 +194,6 @@ public class Module
         FlowState flowState;
         FlowEvent flowEvent;
         int index;
-        IntPtr iptr;
 
         index = *(int*)access;
         if (!(*(int*)access >= 0 && *((int*)access + 1) >= 0 && *((int*)access + 2) >= 0))
@@ -214,8 +207,7 @@ public class Module
         
         flowEvent = (FlowEvent)flowState.m_List[eventIndex];
         *((int*)access + 2) = *((int*)access + 2) + 1;
-        iptr = Marshal.StringToHGlobalAnsi(flowEvent.m_Name);
-        return (sbyte*)(void*)iptr;
+        return (sbyte*)Marshal.StringToHGlobalAnsi(flowEvent.m_Name);
     }
 
     public static unsafe int GetEventCount(FlowDataAccess* access)
@@ -237,7 +229,7 @@ public class Module
 
     public static unsafe void* DeleteXmlNode(GvrXmlNode* node, uint flags)
     {
-        GvrXmlNodeList.RemoveNode((int)*(int*)node);
+        GvrXmlNodeList.RemoveNode(*(int*)node);
         *(int*)node = -1;
         if ((flags & 1) != 0)
             delete(node);
@@ -300,7 +292,7 @@ public class FlowEvent
     public void AddAction(string type, string label, string condition)
     {
         Action a = new Action();
-        m_List.Add((object)a);
+        m_List.Add(a);
         a.m_Type = type;
         a.m_Label = label;
         a.m_Condition = condition;
@@ -405,7 +397,7 @@ class GvrXmlNodeList
         XmlNodeEntry node = FindNode(handle);
         if (node != null)
         {
-            list.Remove((object)node);
+            list.Remove(node);
         }
     }
 }
@@ -445,7 +437,7 @@ class XmlDocList
         XmlDocEntry node = FindDoc(handle);
         if (node != null)
         {
-            list.Remove((object)node);
+            list.Remove(node);
         }
     }
 }
