@@ -10,27 +10,27 @@ public class Module
 {
     [DllImport("msvcrt.dll", SetLastError = false, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe sbyte* strncpy(sbyte* p0, sbyte* p1, uint p2);
+    public static extern unsafe sbyte* strncpy(sbyte* dest, sbyte* source, uint count);
 
     [DllImport("kernel32.dll", SetLastError = false)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void OutputDebugStringA(sbyte* p0);
+    public static extern unsafe void OutputDebugStringA(sbyte* text);
 
     [DllImport("msvcrt.dll", EntryPoint = "??2@YAPAXI@Z", SetLastError = false, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void* @new(uint p0);
+    public static extern unsafe void* @new(uint size);
 
     [DllImport("msvcrt.dll", EntryPoint = "??3@YAXPAX@Z", SetLastError = false, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void delete(void* p0);
+    public static extern unsafe void delete(void* pointer);
 
     [DllImport("msvcrt.dll", SetLastError = false, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void* malloc(uint p0);
+    public static extern unsafe void* malloc(uint size);
 
     [DllImport("msvcrt.dll", SetLastError = false, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void free(void* p0);
+    public static extern unsafe void free(void* pointer);
 
     [return: MarshalAs(UnmanagedType.U1)]
     public unsafe static bool GvrEvaluateBool(sbyte* xml)
@@ -44,10 +44,10 @@ public class Module
         int i;
         IEnumerator enumerator;
         FlowData flowData;
-        string s;
+        string flowName;
 
         i = 0;
-        s = new string(name);
+        flowName = new string(name);
         *(int*)access = -1;
         *((int*)access + 1) = -1;
         *((int*)access + 2) = -1;
@@ -58,7 +58,7 @@ public class Module
             while (true)
             {
                 flowData = (FlowData)enumerator.Current;
-                if (String.Compare(flowData.m_Name, s) == 0)
+                if (String.Compare(flowData.m_Name, flowName) == 0)
                     break;
 
                 ++i;
@@ -434,10 +434,10 @@ class XmlDocList
 
     public static void RemoveDoc(int handle)
     {
-        XmlDocEntry node = FindDoc(handle);
-        if (node != null)
+        XmlDocEntry xmlDoc = FindDoc(handle);
+        if (xmlDoc != null)
         {
-            list.Remove(node);
+            list.Remove(xmlDoc);
         }
     }
 }
